@@ -86,7 +86,7 @@ namespace DALLEZO.RiskSim
                                         "Software\\Microsoft\\Office\\12.0\\Excel\\Resiliency\\DisabledItems"};
 
             RegistryKey key = null;
-            for (int i = 0; i < 3; i++)
+            for (int i = 0; i < excelKeys.Length; i++)
                 {
                     key = Registry.LocalMachine.OpenSubKey(excelKeys[i]);
                     if (key != null)
