@@ -35,7 +35,7 @@ namespace DALLEZO.RiskSim
             }
             if (key != null)
             {
-                bool bDisabled = true;
+                bool bNotDisabled = true;
                 string[] vals = key.GetValueNames();
                 for (int i = 0; i < vals.Length; i++)
                 {
@@ -49,13 +49,13 @@ namespace DALLEZO.RiskSim
                     if (sIn == "mscoreedllrisksimulator")
                     {
                         key.DeleteValue(vals[i]);
-                        bDisabled = false;
+                        bNotDisabled = false;
                         MessageBox.Show("Risk Simulator has been restored to work properly. Please restart Excel.",
                                           "Risk Simulator", MessageBoxButtons.OK, MessageBoxIcon.Information);
                         break;
                     }
                 }
-                if (bDisabled)
+                if (bNotDisabled)
                     MessageBox.Show("Risk Simulator has not been disabled.",
                                           "Risk Simulator", MessageBoxButtons.OK, MessageBoxIcon.Information);
             }
